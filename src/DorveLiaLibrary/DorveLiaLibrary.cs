@@ -918,7 +918,7 @@ namespace DorveLia
                 byte ModbusError = ReceiveData[2];
 
                 //Modbusエラーを検出しました
-                ErrorCode = ErrCodeList.BadReceiveData;
+                ErrorCode = (ErrCodeList)ModbusError;
 
                 return ErrorCode;
             }

@@ -129,6 +129,18 @@ namespace DorveLia.Tests
             Master.Disconnect();
         }
 
+        // 機器の例外応答は、その例外コードで通知される
+        [Fact]
+        public void ReportsDeviceExceptionCode()
+        {
+            using SerialLink Link = new SerialLink("1");
+            DorveLia Master = Connect(Link);
+
+            // レジスタ 100 から 2 個は、機器の 100 個のレジスタを超える
+            Assert.Equal(ErrCodeList.IllegalDataAddress, Run(Master, () => Master.Request(1, 3, 100, 2)).ErrorCode);
+            Master.Disconnect();
+        }
+
         // 代役の機器が返さない不正な応答を、テストが機器側から返す
         [Fact]
         public void RejectsBadResponses()
