@@ -803,7 +803,19 @@ namespace DorveLia
                 }
 
                 // データ受信
-                int BuffCount = m_SerialPort.BytesToRead;
+                int BuffCount;
+                try
+                {
+                    BuffCount = m_SerialPort.BytesToRead;
+                }
+                catch
+                {
+                    // ポートが閉じられた、または機器が外された
+                    ErrorCode = ErrCodeList.BadPortInvalid;
+
+                    // 受信エラー
+                    return ErrorCode;
+                }
 
                 // バッファー内にデータがある場合
                 if (BuffCount > 0)
@@ -847,7 +859,7 @@ namespace DorveLia
 
                 // 受信完了検出
                 // サイレントインターバルと、周辺時間から判断
-                if (m_SerialPort.BytesToRead == 0)
+                if (ReceiveBufferCount == 0)
                 {
                     if (ClfTickCountCurrent - ClfPreTickCount >
                         SilentIntervalTime + m_ReceiveWaitIntervalTime)
