@@ -160,9 +160,9 @@ namespace DorveLia
 
             decimal ClfWaitTime = Baudrate / 8;
 
-            ClfWaitTime = (decimal)Math.Round(((decimal)1000) /
-                 ((decimal)ClfWaitTime), 1);      // ボーレートから、1文字当たりの送受信に必要な時間を計算
-            ClfWaitTime = (decimal)Math.Ceiling(ClfWaitTime * 3.5M);  // サイレントインターバルは、1文字の時間×3.5倍。プログラムの間隔として、切り上げ
+            ClfWaitTime = Math.Round(1000M /
+                 ClfWaitTime, 1);      // ボーレートから、1文字当たりの送受信に必要な時間を計算
+            ClfWaitTime = Math.Ceiling(ClfWaitTime * 3.5M);  // サイレントインターバルは、1文字の時間×3.5倍。プログラムの間隔として、切り上げ
 
             if (ClfWaitTime <= 0) ClfWaitTime = 1;
 
@@ -559,7 +559,7 @@ namespace DorveLia
             // 送信データフレーム内容
             foreach (byte ReqData in DataFrame)
             {
-                Send[SendPoint] = (byte)ReqData;
+                Send[SendPoint] = ReqData;
                 SendPoint++;
             }
 
