@@ -921,10 +921,9 @@ namespace DorveLia
             }
 
             // ファンクションコード
-            byte[] Temp_FunctionCode = new byte[1];
-            Temp_FunctionCode[0] = ReceiveData[1];
+            byte Temp_FunctionCode = ReceiveData[1];
             // エラー検出
-            if ((Temp_FunctionCode[0] & 0x80) == 0x80)
+            if ((Temp_FunctionCode & 0x80) == 0x80)
             {
                 // エラーコード取得
                 byte ModbusError = ReceiveData[2];
@@ -935,7 +934,7 @@ namespace DorveLia
                 return ErrorCode;
             }
             // 要求データと一致しない
-            else if (Temp_FunctionCode[0] != (byte)m_FunctionCode)
+            else if (Temp_FunctionCode != (byte)m_FunctionCode)
             {
                 //受信データのフォーマットが不正です
                 ErrorCode = ErrCodeList.BadReceiveData;
@@ -943,10 +942,9 @@ namespace DorveLia
                 return ErrorCode;
             }
             // デバイスアドレス
-            byte[] Temp_Address = new byte[1];
-            Temp_Address[0] = ReceiveData[0];
+            byte Temp_Address = ReceiveData[0];
             // 要求データと一致しない
-            if (Temp_Address[0] != (byte)m_DeviceAddress)
+            if (Temp_Address != (byte)m_DeviceAddress)
             {
                 //受信データのフォーマットが不正です
                 ErrorCode = ErrCodeList.BadReceiveData;
@@ -957,7 +955,7 @@ namespace DorveLia
             #region #03
             // #03 Read Holding Registers
             // 保持レジスタの内容を読み取る
-            if (Temp_FunctionCode[0] == 3)
+            if (Temp_FunctionCode == 3)
             {
                 int DataByteNum = ReceiveData[2];
                 // データ数は、要求データと一致しない
@@ -995,7 +993,7 @@ namespace DorveLia
             #region #04
             // #04 Read Input Registers
             // 入力レジスタの内容を読み取る
-            else if (Temp_FunctionCode[0] == 4)
+            else if (Temp_FunctionCode == 4)
             {
                 int DataByteNum = ReceiveData[2];
 
@@ -1032,7 +1030,7 @@ namespace DorveLia
             #endregion
             #region #16
             // #16 プリセット複数レジスタ
-            else if (Temp_FunctionCode[0] == 16)
+            else if (Temp_FunctionCode == 16)
             {
                 // レジスタ開始番号
                 int ClfRegisterNo = DataConvert.ByteToInt16(ReceiveData[2], ReceiveData[3]);
