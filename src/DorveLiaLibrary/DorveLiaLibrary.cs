@@ -776,7 +776,7 @@ namespace DorveLia
             // 受信バッファ
             byte[] ReceiveBuff = new byte[1];
             // 受信バッファから取得したデータ確認用
-            byte[] ReceiveBuff2 = new byte[1];
+            byte[] ReadBuff = new byte[1];
 
             int BuffPoint = 0;    // 受信バッファ用ポインタ
 
@@ -823,8 +823,8 @@ namespace DorveLia
                     // 受信したバッファを取得
                     try
                     {
-                        ReceiveBuff2 = new byte[BuffCount];
-                        m_SerialPort.Read(ReceiveBuff2, 0, BuffCount);
+                        ReadBuff = new byte[BuffCount];
+                        m_SerialPort.Read(ReadBuff, 0, BuffCount);
                         ControlStart = true;
                     }
                     catch
@@ -837,7 +837,7 @@ namespace DorveLia
 
                     // 受信バッファ領域を増やしながら、1byteづつ受信バッファへ登録
                     ReceiveBuff.CopyTo(ReceiveBuff = new byte[BuffPoint + BuffCount], 0);
-                    foreach (byte Buff in ReceiveBuff2)
+                    foreach (byte Buff in ReadBuff)
                     {
                         ReceiveBuff[BuffPoint] = Buff;
                         BuffPoint++;
