@@ -177,14 +177,12 @@ namespace DorveLia
 
             // 順番入替（配列内データ）
             byte ByteBuffer;
-            byte[] o_clsSwObject;
 
             ByteBuffer = SwapData[0];
             SwapData[0] = SwapData[1];
             SwapData[1] = ByteBuffer;
-            o_clsSwObject = SwapData;
 
-            return o_clsSwObject;
+            return SwapData;
         }
 
 
